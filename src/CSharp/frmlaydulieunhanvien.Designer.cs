@@ -208,7 +208,7 @@ namespace CSharp
 			this.AutoScaleMode = AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(706, 371);
 			this.Controls.Add(pnlLuoi);
-			this.Controls.Add(pnlTimKiem);
+			pnlThaoTac.Controls.Add(pnlTimKiem);
 			this.Controls.Add(pnlThaoTac);
 			this.FormBorderStyle = FormBorderStyle.FixedSingle;
 			this.MaximizeBox = false;

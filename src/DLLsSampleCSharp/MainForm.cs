@@ -833,6 +833,7 @@ namespace DLLsSampleCSharp
 
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
         {
+            cmdThoat_Click(sender, e);
         }
 
         private void cmbmonan_TextChanged(object sender, EventArgs e)
