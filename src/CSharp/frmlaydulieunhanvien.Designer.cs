@@ -135,6 +135,7 @@ namespace CSharp
 			((ISupportInitialize)dgvNhanVien).BeginInit();
 			this.SuspendLayout();
 			pnlThaoTac.Controls.Add(btnChon);
+			pnlThaoTac.Controls.Add(pnlTimKiem);
 			pnlThaoTac.Controls.Add(cboNhomTaiKhoan);
 			pnlThaoTac.Dock = DockStyle.Top;
 			pnlThaoTac.Location = new System.Drawing.Point(0, 0);
@@ -208,7 +209,6 @@ namespace CSharp
 			this.AutoScaleMode = AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(706, 371);
 			this.Controls.Add(pnlLuoi);
-			pnlThaoTac.Controls.Add(pnlTimKiem);
 			this.Controls.Add(pnlThaoTac);
 			this.FormBorderStyle = FormBorderStyle.FixedSingle;
 			this.MaximizeBox = false;

@@ -221,7 +221,7 @@ namespace Itworks.Idworks.IdiWrapper
     /// </summary>
     public static class IdentWrapper
     {
-        public const int MatchScore = 90;
+        private const int MatchScore = 90;
 
         private class Sensor
         {
