@@ -185,6 +185,14 @@ namespace Tests
             answer.Start();
         }
 
+        /// <summary>Puts a finger on the sensor and enrolls it for staff number N.</summary>
+        private void Enroll(MainForm form, Func<int, int, bool> pattern, string staff)
+        {
+            Touch(pattern);
+            AnswerPicker(staff);
+            Get<Button>(form, "cmdString2Bio").PerformClick();
+        }
+
         [Fact]
         public void StartFillsSensorsAndFirstSensorsName()
         {
@@ -250,9 +258,7 @@ namespace Tests
         {
             MainForm form = Open(new MainForm());
             Get<Button>(form, "cmdLayVanTay").PerformClick();
-            Touch(Stripes);
-            AnswerPicker("5");
-            Get<Button>(form, "cmdString2Bio").PerformClick();
+            Enroll(form, Stripes, "5");
 
             DataTable saved = new CauHinhSerVer_version2.clsKetNoi().GetDataTable("select * from BioInfo");
             Assert.Equal(1, saved.Rows.Count);
@@ -283,12 +289,8 @@ namespace Tests
         {
             MainForm form = Open(new MainForm());
             Get<Button>(form, "cmdLayVanTay").PerformClick();
-            Touch(Stripes);
-            AnswerPicker("5");
-            Get<Button>(form, "cmdString2Bio").PerformClick();
-            Touch(Rings);
-            AnswerPicker("6");
-            Get<Button>(form, "cmdString2Bio").PerformClick();
+            Enroll(form, Stripes, "5");
+            Enroll(form, Rings, "6");
             form.Close();
 
             form = Open(new MainForm());
