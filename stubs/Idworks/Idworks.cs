@@ -192,16 +192,11 @@ namespace Itworks.Idworks.IdiWrapper
 
     public enum IdentMessages { IDENTMSG_IDENTSUCCESS, IDENTMSG_IDENTFAIL }
 
-    public class SensorInfo
-    {
-        public uint SensorID { get; set; }
-    }
-
     public class IdentMessage
     {
         public IdentMessages MsgID { get; set; }
 
-        public SensorInfo SensorInfo { get; set; }
+        public DeviceInfo SensorInfo { get; set; }
 
         public string Tag { get; set; }
 
@@ -413,7 +408,7 @@ namespace Itworks.Idworks.IdiWrapper
                 }
             }
 
-            IdentMessage message = new IdentMessage { SensorInfo = new SensorInfo { SensorID = sensorId } };
+            IdentMessage message = new IdentMessage { SensorInfo = new DeviceInfo { SensorID = sensorId } };
             if (best != null && bestScore >= MatchScore)
             {
                 message.MsgID = IdentMessages.IDENTMSG_IDENTSUCCESS;
