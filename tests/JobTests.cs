@@ -167,7 +167,7 @@ namespace Tests
             return (int)Math.Sqrt((x - 32) * (x - 32) + (y - 32) * (y - 32)) / 6 % 2 == 0;
         }
 
-        /// <summary>Picks staff number N in the staff picker as soon as it opens.</summary>
+        /// <summary>Picks staff number N in the staff picker as soon as it opens; with none, closes it.</summary>
         private void AnswerPicker(string staff)
         {
             Timer answer = new Timer { Interval = 100 };
@@ -178,6 +178,11 @@ namespace Tests
                 if (grid != null && grid.Rows.Count > 0)
                 {
                     answer.Dispose();
+                    if (staff == null)
+                    {
+                        picker.Close();
+                        return;
+                    }
                     grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().First(row => Convert.ToString(row.Cells[0].Value) == staff).Cells[0];
                     Get<Button>(picker, "btnChon").PerformClick();
                 }
@@ -225,6 +230,8 @@ namespace Tests
             Open(picker);
             DataGridView grid = Get<DataGridView>(picker, "dgvNhanVien");
             Assert.Equal(new[] { "5", "6" }, grid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)));
+            Control box = Get<Control>(picker, "txtTaiKhoan"), gridPanel = Get<Control>(picker, "pnlLuoi");
+            Assert.True(box.RectangleToScreen(box.ClientRectangle).Bottom <= gridPanel.RectangleToScreen(gridPanel.ClientRectangle).Top);
 
             Get<TextBox>(picker, "txtTaiKhoan").Text = "Bình";
             Assert.Equal(new[] { "6" }, grid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)));
@@ -276,11 +283,13 @@ namespace Tests
         }
 
         [Fact]
-        public void EnrollWithoutFingerSavesNothing()
+        public void EnrollWithoutFingerOrStaffSavesNothing()
         {
             MainForm form = Open(new MainForm());
             Get<Button>(form, "cmdString2Bio").PerformClick();
             Assert.Contains("GetImageData error: ", Log(form));
+            Enroll(form, Stripes, null);
+            Assert.DoesNotContain("Item Tag", Log(form));
             Assert.Equal(0, new CauHinhSerVer_version2.clsKetNoi().GetDataTable("select * from BioInfo").Rows.Count);
         }
 

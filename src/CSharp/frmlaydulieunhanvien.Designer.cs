@@ -41,7 +41,7 @@ namespace CSharp
 		{
 			try
 			{
-				string cmdText = "SELECT NHOMTAIKHOAN FROM dbo.tnv where NHOMTAIKHOAN='Pharmacist'";
+				string cmdText = "SELECT DISTINCT NHOMTAIKHOAN FROM dbo.tnv where NHOMTAIKHOAN='Pharmacist'";
 				DataTable dataTable = ketNoi.GetDataTable(cmdText);
 				cboNhomTaiKhoan.DataSource = dataTable;
 				cboNhomTaiKhoan.DisplayMember = "NHOMTAIKHOAN";
@@ -107,6 +107,7 @@ namespace CSharp
 			{
 				GetData(chuoi);
 			}
+			this.DialogResult = DialogResult.OK;
 			this.Close();
 		}
 

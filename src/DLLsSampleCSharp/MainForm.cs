@@ -460,70 +460,74 @@ namespace DLLsSampleCSharp
                         }
                         else if (dataSize > 0)
                         {
+                            // The dialog reports the staff number through the GetMonAn callback. The
+                            // template is saved only when a staff member is chosen there.
+                            bool chosen = false;
                             try
                             {
-                                // The dialog reports the staff number through the GetMonAn
-                                // callback. If it closes without calling back, input_id keeps its
-                                // previous value, which starts at 0.
                                 CSharp.frmlaydulieunhanvien Form = new CSharp.frmlaydulieunhanvien();
                                 Form.GetData = new CSharp.frmlaydulieunhanvien.GetString(GetMonAn);
                                 DialogResult result = Form.ShowDialog();
+                                chosen = result == DialogResult.OK;
                             }
                             catch (Exception exp)
                             {
                                 DialogResult result = MessageBox.Show(exp.ToString(), "Lỗi ");
                             }
 
-                            DataSet tb = new DataSet();
-                            SqlDataAdapter DA = new SqlDataAdapter();
-
-                            // The builder derives the INSERT used by DA.Update from the "select *
-                            // from BioInfo" schema. The select must therefore return the columns
-                            // written in GetParamsToSaveTbleRow.
-                            SqlCommandBuilder CMD = new SqlCommandBuilder(DA);
-
-                            DA.SelectCommand = new SqlCommand("select * from BioInfo", this.con);
-                            // The whole table is loaded only to get its schema and a row to
-                            // append. Cost grows with the number of enrolled templates.
-                            int col_count = DA.Fill(tb);
-
-                            // The row is built from the filled schema and added to the table.
-                            // Update then sends it as a single insert.
-                            DataRow rows = tb.Tables[0].NewRow();
-                            string strFingerData = "";
-
-                            byte[] fingerData = new byte[dataSize];
-
-                            // Only the first dataSize bytes are kept. For example, bytes 0x0A,
-                            // 0xFF, 0x01 give the log string "0AFF01".
-                            for (i = 0; i < dataSize; i++)
+                            if (chosen)
                             {
-                                fingerData[i] = data[i];
-                                strFingerData = strFingerData + fingerData[i].ToString("X2");
+                                DataSet tb = new DataSet();
+                                SqlDataAdapter DA = new SqlDataAdapter();
+
+                                // The builder derives the INSERT used by DA.Update from the "select *
+                                // from BioInfo" schema. The select must therefore return the columns
+                                // written in GetParamsToSaveTbleRow.
+                                SqlCommandBuilder CMD = new SqlCommandBuilder(DA);
+
+                                DA.SelectCommand = new SqlCommand("select * from BioInfo", this.con);
+                                // The whole table is loaded only to get its schema and a row to
+                                // append. Cost grows with the number of enrolled templates.
+                                int col_count = DA.Fill(tb);
+
+                                // The row is built from the filled schema and added to the table.
+                                // Update then sends it as a single insert.
+                                DataRow rows = tb.Tables[0].NewRow();
+                                string strFingerData = "";
+
+                                byte[] fingerData = new byte[dataSize];
+
+                                // Only the first dataSize bytes are kept. For example, bytes 0x0A,
+                                // 0xFF, 0x01 give the log string "0AFF01".
+                                for (i = 0; i < dataSize; i++)
+                                {
+                                    fingerData[i] = data[i];
+                                    strFingerData = strFingerData + fingerData[i].ToString("X2");
+                                }
+
+                                GetParamsToSaveTbleRow(input_id, FingerIndex, IndexingValue, fingerData, rows);
+                                tb.Tables[0].Rows.Add(rows);
+
+                                int row_add = DA.Update(tb);
+
+                                FingerprintInfo item = new FingerprintInfo();
+                                item.Tag = input_id;
+                                item.FingerIndex = FingerIndex;
+                                item.IndexingValue = IndexingValue;
+                                item.FingerData = fingerData;
+
+                                // The new template also goes into the in-memory identification set, so
+                                // it matches without pressing Load Templates.
+                                idiRet = IdentWrapper.AddExtractedTemplate(this.var_acquiredSensorIDForIdentification, item);
+
+                                txtAlert("Item Tag: " + item.Tag.ToString());
+
+                                txtAlert("Item Indexing: " + item.IndexingValue.ToString());
+
+                                txtAlert("DataSize: " + dataSize.ToString());
+
+                                txtAlert("Item FingerData: " + strFingerData);
                             }
-
-                            GetParamsToSaveTbleRow(input_id, FingerIndex, IndexingValue, fingerData, rows);
-                            tb.Tables[0].Rows.Add(rows);
-
-                            int row_add = DA.Update(tb);
-
-                            FingerprintInfo item = new FingerprintInfo();
-                            item.Tag = input_id;
-                            item.FingerIndex = FingerIndex;
-                            item.IndexingValue = IndexingValue;
-                            item.FingerData = fingerData;
-
-                            // The new template also goes into the in-memory identification set, so
-                            // it matches without pressing Load Templates.
-                            idiRet = IdentWrapper.AddExtractedTemplate(this.var_acquiredSensorIDForIdentification, item);
-
-                            txtAlert("Item Tag: " + item.Tag.ToString());
-
-                            txtAlert("Item Indexing: " + item.IndexingValue.ToString());
-
-                            txtAlert("DataSize: " + dataSize.ToString());
-
-                            txtAlert("Item FingerData: " + strFingerData);
                         }
                     }
                 }
