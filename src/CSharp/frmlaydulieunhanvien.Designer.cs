@@ -12,7 +12,7 @@ namespace CSharp
 	{
 		public string TAIKHOAN_tim;
 
-		public frmlaydulieunhanvien.GetString GetData;
+		public GetString GetData;
 
 		private Panel pnlThaoTac;
 
@@ -49,7 +49,7 @@ namespace CSharp
 			}
 			catch (Exception ex)
 			{
-				DialogResult dialogResult = MessageBox.Show(ex.Message, "Trung tâm ảnh cho pos code:: Lỗi load form");
+				MessageBox.Show(ex.Message, "Trung tâm ảnh cho pos code:: Lỗi load form");
 			}
 		}
 
@@ -57,13 +57,8 @@ namespace CSharp
 		{
 			try
 			{
-				object[] array = new object[5];
-				array[0] = "Select * from dbo.tnv where dbo.tnv.NHOMTAIKHOAN = '";
-				array[1] = cboNhomTaiKhoan.Text.Replace("'", "''");
-				array[2] = "' and ( dbo.tnv.TENNV  like N'%";
-				array[3] = txtTaiKhoan.Text.Replace("'", "''");
-				array[4] = "%')";
-				string cmdText = string.Concat(array);
+				string cmdText = "Select * from dbo.tnv where dbo.tnv.NHOMTAIKHOAN = '" + cboNhomTaiKhoan.Text.Replace("'", "''")
+					+ "' and ( dbo.tnv.TENNV  like N'%" + txtTaiKhoan.Text.Replace("'", "''") + "%')";
 				DataTable dataTable = ketNoi.GetDataTable(cmdText);
 				if (dataTable.Rows.Count > 0)
 				{
@@ -76,7 +71,7 @@ namespace CSharp
 			}
 			catch (Exception ex)
 			{
-				DialogResult dialogResult = MessageBox.Show(ex.Message, "Trung tâm ảnh cho pos code:: Lỗi load form");
+				MessageBox.Show(ex.Message, "Trung tâm ảnh cho pos code:: Lỗi load form");
 			}
 		}
 

@@ -16,7 +16,6 @@ namespace DLLsSampleCSharp
     /// </summary>
     public class MainForm : Form
     {
-        // Fields
         private SqlConnection con;
         private Button cmdLayVanTay;
         private Label label4;
@@ -279,7 +278,7 @@ namespace DLLsSampleCSharp
             {
                 // Doubling each single quote keeps the typed value inside the SQL string literal.
                 // An empty selection queries ma='' and clears both staff boxes.
-                string query = "select Name from MONAN where ma='" + Convert.ToString(this.cmbmonan.Text.Trim()).Replace("'", "''") + "'";
+                string query = "select Name from MONAN where ma='" + this.cmbmonan.Text.Trim().Replace("'", "''") + "'";
 
                 tb = var_ketnoi.GetDataTable(query);
 
@@ -296,7 +295,7 @@ namespace DLLsSampleCSharp
             }
             catch (Exception exp)
             {
-                DialogResult result = MessageBox.Show(exp.ToString());
+                MessageBox.Show(exp.ToString());
             }
         }
 
@@ -308,14 +307,14 @@ namespace DLLsSampleCSharp
             // adapters.
             this.con = var_ketnoi.Connect();
 
-            IslResultTypes initRet = IsubUartComWrapper.InitLib();
+            IsubUartComWrapper.InitLib();
 
             try
             {
                 if (IdentWrapper.InitLib() == IdiResultTypes.IDIERR_OK)
                 {
                     int Ret = 0;
-                    IslResultTypes islRet = IsubUartComWrapper.InstallNotify(ref Ret);
+                    IsubUartComWrapper.InstallNotify(ref Ret);
 
                     // Ret is the number of devices found. At zero the combo stays empty and no
                     // lookup runs.
@@ -327,7 +326,7 @@ namespace DLLsSampleCSharp
 
                             for (int i = 0; i < Ret; i++)
                             {
-                                int index = this.cmbmonan.Items.Add(Convert.ToString(lstDeviceInfo[i].SensorID));
+                                this.cmbmonan.Items.Add(Convert.ToString(lstDeviceInfo[i].SensorID));
                             }
 
                             // Setting the index raises TextChanged, which already runs
@@ -343,13 +342,13 @@ namespace DLLsSampleCSharp
             {
                 // The UART library stays loaded only while the sensor list is read. The rest of
                 // the form uses just its InvalidSensorID constant.
-                IslResultTypes terminateRet = IsubUartComWrapper.TerminateLib();
+                IsubUartComWrapper.TerminateLib();
             }
 
             // The image-capture and extraction libraries start after the UART library is
             // terminated, and they stay loaded for the form's lifetime.
             ImageCapWrapper.InitLib();
-            FpeResultTypes fpeRet = FpeWrapper.Init();
+            FpeWrapper.Init();
         }
 
         private void cmdLayVanTay_Click(object sender, EventArgs e)
@@ -401,7 +400,7 @@ namespace DLLsSampleCSharp
         {
             // A null string converts to 0. Non-numeric text throws FormatException, which the
             // dialog's try block catches.
-            this.input_id = Convert.ToInt32(Convert.ToString(mama));
+            this.input_id = Convert.ToInt32(mama);
         }
 
         private void cmdString2Bio_Click(object sender, EventArgs e)
@@ -418,8 +417,8 @@ namespace DLLsSampleCSharp
             // is started again at the end of this handler.
             if (IsubUartComWrapper.InvalidSensorID != var_acquiredSensorIDForIdentification)
             {
-                IdiResultTypes finishDataRet = IdentWrapper.FinishDataReceiving(this.var_acquiredSensorIDForIdentification, cmbmonan.Text);
-                IdiResultTypes finishRet = IdentWrapper.Finish(this.var_acquiredSensorIDForIdentification, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text);
+                IdentWrapper.FinishDataReceiving(this.var_acquiredSensorIDForIdentification, cmbmonan.Text);
+                IdentWrapper.Finish(this.var_acquiredSensorIDForIdentification, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text);
             }
 
             if (IsubUartComWrapper.InvalidSensorID == var_acquiredSensorIDForReceivingData)
@@ -467,12 +466,11 @@ namespace DLLsSampleCSharp
                             {
                                 CSharp.frmlaydulieunhanvien Form = new CSharp.frmlaydulieunhanvien();
                                 Form.GetData = new CSharp.frmlaydulieunhanvien.GetString(GetMonAn);
-                                DialogResult result = Form.ShowDialog();
-                                chosen = result == DialogResult.OK;
+                                chosen = Form.ShowDialog() == DialogResult.OK;
                             }
                             catch (Exception exp)
                             {
-                                DialogResult result = MessageBox.Show(exp.ToString(), "Lỗi ");
+                                MessageBox.Show(exp.ToString(), "Lỗi ");
                             }
 
                             if (chosen)
@@ -488,7 +486,7 @@ namespace DLLsSampleCSharp
                                 DA.SelectCommand = new SqlCommand("select * from BioInfo", this.con);
                                 // The whole table is loaded only to get its schema and a row to
                                 // append. Cost grows with the number of enrolled templates.
-                                int col_count = DA.Fill(tb);
+                                DA.Fill(tb);
 
                                 // The row is built from the filled schema and added to the table.
                                 // Update then sends it as a single insert.
@@ -508,7 +506,7 @@ namespace DLLsSampleCSharp
                                 GetParamsToSaveTbleRow(input_id, FingerIndex, IndexingValue, fingerData, rows);
                                 tb.Tables[0].Rows.Add(rows);
 
-                                int row_add = DA.Update(tb);
+                                DA.Update(tb);
 
                                 FingerprintInfo item = new FingerprintInfo();
                                 item.Tag = input_id;
@@ -553,7 +551,7 @@ namespace DLLsSampleCSharp
         {
             // The in-memory set is cleared first, so reloading from BioInfo does not add each
             // template twice.
-            IdiResultTypes clearRet = IdentWrapper.RemoveAllTemplates(this.var_acquiredSensorIDForIdentification);
+            IdentWrapper.RemoveAllTemplates(this.var_acquiredSensorIDForIdentification);
 
             DataSet tb_ = new DataSet();
             SqlDataAdapter DA = new SqlDataAdapter();
@@ -561,14 +559,14 @@ namespace DLLsSampleCSharp
             SqlCommandBuilder CMD = new SqlCommandBuilder(DA);
 
             DA.SelectCommand = new SqlCommand("select * from BioInfo", this.con);
-            int col_count = DA.Fill(tb_);
+            DA.Fill(tb_);
 
             foreach (DataRow row_ in tb_.Tables[0].Rows)
             {
                 FingerprintInfo item = new FingerprintInfo();
                 // The row's input_id becomes the tag returned by a successful identification.
                 GetParamsFromTbleRow(row_, item);
-                IdiResultTypes ret = IdentWrapper.AddExtractedTemplate(this.var_acquiredSensorIDForIdentification, item);
+                IdentWrapper.AddExtractedTemplate(this.var_acquiredSensorIDForIdentification, item);
             }
             txtAlert("Add Template done");
         }
@@ -619,10 +617,6 @@ namespace DLLsSampleCSharp
         private void GetParamsFromTbleRow(DataRow tbl, FingerprintInfo item)
         {
             item.Tag = Convert.ToInt32(tbl["input_id"]);
-            // FingerData is passed on as the raw column value, so the column type decides what the
-            // engine receives.
-            var s = tbl["FingerData"];
-
             try
             {
                 // A null or non-numeric column makes the conversion throw, and the index falls
@@ -644,7 +638,9 @@ namespace DLLsSampleCSharp
                 item.IndexingValue = 0;
             }
 
-            item.FingerData = s;
+            // FingerData is passed on as the raw column value, so the column type decides what the
+            // engine receives.
+            item.FingerData = tbl["FingerData"];
         }
 
         /// <summary>
@@ -796,13 +792,12 @@ namespace DLLsSampleCSharp
 
         private void txtAlert(string msg)
         {
-            TextBox withBlock = this.logTextBox;
             // The whole text is rewritten on each message, so the cost grows as the log gets
             // longer.
-            withBlock.Text = withBlock.Text + msg + "\r\n";
+            this.logTextBox.Text = this.logTextBox.Text + msg + "\r\n";
             // The box takes focus so the caret move and ScrollToCaret below bring the newest line
             // into view.
-            bool result = this.logTextBox.Focus();
+            this.logTextBox.Focus();
             this.logTextBox.SelectionStart = this.logTextBox.Text.Length;
             this.logTextBox.SelectionLength = 0;
             this.logTextBox.ScrollToCaret();
@@ -828,9 +823,9 @@ namespace DLLsSampleCSharp
 
         private void cmdThoat_Click(object sender, EventArgs e)
         {
-            FpeResultTypes fperet = FpeWrapper.Cancel(this.var_acquiredSensorIDForReceivingData);
-            FpeResultTypes fperet2 = FpeWrapper.Uninit();
-            IdiResultTypes ret = IdentWrapper.Finish(this.var_acquiredSensorIDForIdentification);
+            FpeWrapper.Cancel(this.var_acquiredSensorIDForReceivingData);
+            FpeWrapper.Uninit();
+            IdentWrapper.Finish(this.var_acquiredSensorIDForIdentification);
             ImageCapWrapper.TerminateLib();
             IdentWrapper.TerminateLib();
         }
