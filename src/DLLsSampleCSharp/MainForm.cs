@@ -38,9 +38,9 @@ namespace DLLsSampleCSharp
         /// InvalidSensorID marks a sensor as not acquired. Each handler checks this before using
         /// the id.
         /// </summary>
-        private uint var_acquiredSensorIDForIdentification = IsubUartComWrapper.InvalidSensorID;
-        private uint var_acquiredSensorIDForReceivingData = IsubUartComWrapper.InvalidSensorID;
-        private CauHinhSerVer_version2.clsKetNoi var_ketnoi = new CauHinhSerVer_version2.clsKetNoi();
+        private uint acquiredSensorIDForIdentification = IsubUartComWrapper.InvalidSensorID;
+        private uint acquiredSensorIDForReceivingData = IsubUartComWrapper.InvalidSensorID;
+        private CauHinhSerVer_version2.clsKetNoi ketNoi = new CauHinhSerVer_version2.clsKetNoi();
         public string manhanvien_finger = null;
 
         public MainForm()
@@ -280,7 +280,7 @@ namespace DLLsSampleCSharp
                 // An empty selection queries ma='' and clears both staff boxes.
                 string query = "select Name from MONAN where ma='" + this.cmbmonan.Text.Trim().Replace("'", "''") + "'";
 
-                tb = var_ketnoi.GetDataTable(query);
+                tb = ketNoi.GetDataTable(query);
 
                 if (tb.Rows.Count > 0)
                 {
@@ -305,7 +305,7 @@ namespace DLLsSampleCSharp
 
             // The connection is created before any sensor setup and is later shared by the BioInfo
             // adapters.
-            this.con = var_ketnoi.Connect();
+            this.con = ketNoi.Connect();
 
             IsubUartComWrapper.InitLib();
 
@@ -357,15 +357,15 @@ namespace DLLsSampleCSharp
 
             // The sensor is acquired once and kept in the field. Later clicks reuse it while it is
             // not InvalidSensorID.
-            if (this.var_acquiredSensorIDForIdentification == IsubUartComWrapper.InvalidSensorID)
+            if (this.acquiredSensorIDForIdentification == IsubUartComWrapper.InvalidSensorID)
             {
-                idiRet = IdentWrapper.AcquireSensor(ref this.var_acquiredSensorIDForIdentification);
+                idiRet = IdentWrapper.AcquireSensor(ref this.acquiredSensorIDForIdentification);
                 txtAlert("Idiwrapper finish: " + Convert.ToString(idiRet));
             }
 
-            if (IsubUartComWrapper.InvalidSensorID != this.var_acquiredSensorIDForIdentification)
+            if (IsubUartComWrapper.InvalidSensorID != this.acquiredSensorIDForIdentification)
             {
-                idiRet = IdentWrapper.Start(this.var_acquiredSensorIDForIdentification, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text, txtmanhanvien.Text, txtmanhanvien_enroll.Text);
+                idiRet = IdentWrapper.Start(this.acquiredSensorIDForIdentification, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text, txtmanhanvien.Text, txtmanhanvien_enroll.Text);
 
                 if (IdiResultTypes.IDIERR_OK != idiRet)
                 {
@@ -384,7 +384,7 @@ namespace DLLsSampleCSharp
                     ImageCapWrapper.OnImageCaptured += new ImageCaptureEventHandler(ImgWrapper_OnFingerImageCaptured);
                     txtAlert("Imgwrapper AddOnFingerImageCapturedEvent: " + GetIdiResultTypesMessage(idiRet));
 
-                    idiRet = IdentWrapper.StartDataReceiving(this.var_acquiredSensorIDForIdentification, cmbmonan.Text);
+                    idiRet = IdentWrapper.StartDataReceiving(this.acquiredSensorIDForIdentification, cmbmonan.Text);
                     txtAlert("Imgwrapper StartDataReceiving: " + GetIdiResultTypesMessage(idiRet));
 
                     cmdLayVanTay.Enabled = false;
@@ -396,11 +396,11 @@ namespace DLLsSampleCSharp
             }
         }
 
-        public void GetMonAn(string mama)
+        public void GetMaNhanVien(string maNhanVien)
         {
             // A null string converts to 0. Non-numeric text throws FormatException, which the
             // dialog's try block catches.
-            this.input_id = Convert.ToInt32(mama);
+            this.input_id = Convert.ToInt32(maNhanVien);
         }
 
         private void cmdString2Bio_Click(object sender, EventArgs e)
@@ -415,23 +415,23 @@ namespace DLLsSampleCSharp
 
             // Identification receiving is stopped before the extraction engine takes a sensor. It
             // is started again at the end of this handler.
-            if (IsubUartComWrapper.InvalidSensorID != var_acquiredSensorIDForIdentification)
+            if (IsubUartComWrapper.InvalidSensorID != acquiredSensorIDForIdentification)
             {
-                IdentWrapper.FinishDataReceiving(this.var_acquiredSensorIDForIdentification, cmbmonan.Text);
-                IdentWrapper.Finish(this.var_acquiredSensorIDForIdentification, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text);
+                IdentWrapper.FinishDataReceiving(this.acquiredSensorIDForIdentification, cmbmonan.Text);
+                IdentWrapper.Finish(this.acquiredSensorIDForIdentification, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text);
             }
 
-            if (IsubUartComWrapper.InvalidSensorID == var_acquiredSensorIDForReceivingData)
+            if (IsubUartComWrapper.InvalidSensorID == acquiredSensorIDForReceivingData)
             {
-                fpeRet = FpeWrapper.AcquireSensor(ref this.var_acquiredSensorIDForReceivingData);
+                fpeRet = FpeWrapper.AcquireSensor(ref this.acquiredSensorIDForReceivingData);
                 txtAlert("fperet: " + GetFpeResultTypesMessage(fpeRet));
             }
 
-            if (IsubUartComWrapper.InvalidSensorID != var_acquiredSensorIDForReceivingData)
+            if (IsubUartComWrapper.InvalidSensorID != acquiredSensorIDForReceivingData)
             {
                 try
                 {
-                    fpeRet = FpeWrapper.Start(this.var_acquiredSensorIDForReceivingData, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text, txtmanhanvien.Text, txtmanhanvien_enroll.Text);
+                    fpeRet = FpeWrapper.Start(this.acquiredSensorIDForReceivingData, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text, txtmanhanvien.Text, txtmanhanvien_enroll.Text);
 
                     if (FpeResultTypes.FPEERR_OK != fpeRet)
                     {
@@ -452,21 +452,21 @@ namespace DLLsSampleCSharp
                         IndexingValue = 1;
                         FingerIndex = 1;
 
-                        fpeRet = FpeWrapper.ExtractTemplate(this.var_acquiredSensorIDForReceivingData, FingerIndex, data, ImageCapWrapper.MaxFingerImageBytes, ref dataSize, ref IndexingValue);
+                        fpeRet = FpeWrapper.ExtractTemplate(this.acquiredSensorIDForReceivingData, FingerIndex, data, ImageCapWrapper.MaxFingerImageBytes, ref dataSize, ref IndexingValue);
                         if (FpeResultTypes.FPEERR_OK != fpeRet)
                         {
                             txtAlert("GetImageData error: " + GetFpeResultTypesMessage(fpeRet));
                         }
                         else if (dataSize > 0)
                         {
-                            // The dialog reports the staff number through the GetMonAn callback. The
-                            // template is saved only when a staff member is chosen there.
+                            // The dialog reports the staff number through the GetMaNhanVien callback.
+                            // The template is saved only when a staff member is chosen there.
                             bool chosen = false;
                             try
                             {
-                                CSharp.frmlaydulieunhanvien Form = new CSharp.frmlaydulieunhanvien();
-                                Form.GetData = new CSharp.frmlaydulieunhanvien.GetString(GetMonAn);
-                                chosen = Form.ShowDialog() == DialogResult.OK;
+                                CSharp.frmlaydulieunhanvien frm = new CSharp.frmlaydulieunhanvien();
+                                frm.GetData = new CSharp.frmlaydulieunhanvien.GetString(GetMaNhanVien);
+                                chosen = frm.ShowDialog() == DialogResult.OK;
                             }
                             catch (Exception exp)
                             {
@@ -490,7 +490,7 @@ namespace DLLsSampleCSharp
 
                                 // The row is built from the filled schema and added to the table.
                                 // Update then sends it as a single insert.
-                                DataRow rows = tb.Tables[0].NewRow();
+                                DataRow row = tb.Tables[0].NewRow();
                                 string strFingerData = "";
 
                                 byte[] fingerData = new byte[dataSize];
@@ -503,8 +503,8 @@ namespace DLLsSampleCSharp
                                     strFingerData = strFingerData + fingerData[i].ToString("X2");
                                 }
 
-                                GetParamsToSaveTbleRow(input_id, FingerIndex, IndexingValue, fingerData, rows);
-                                tb.Tables[0].Rows.Add(rows);
+                                GetParamsToSaveTbleRow(input_id, FingerIndex, IndexingValue, fingerData, row);
+                                tb.Tables[0].Rows.Add(row);
 
                                 DA.Update(tb);
 
@@ -516,7 +516,7 @@ namespace DLLsSampleCSharp
 
                                 // The new template also goes into the in-memory identification set, so
                                 // it matches without pressing Load Templates.
-                                idiRet = IdentWrapper.AddExtractedTemplate(this.var_acquiredSensorIDForIdentification, item);
+                                idiRet = IdentWrapper.AddExtractedTemplate(this.acquiredSensorIDForIdentification, item);
 
                                 txtAlert("Item Tag: " + item.Tag.ToString());
 
@@ -533,16 +533,16 @@ namespace DLLsSampleCSharp
                 {
                     // This runs even after an error. It releases the extraction sensor and resets
                     // the id, so the next click acquires it again.
-                    fpeRet = FpeWrapper.Cancel(this.var_acquiredSensorIDForReceivingData);
-                    this.var_acquiredSensorIDForReceivingData = IsubUartComWrapper.InvalidSensorID;
+                    fpeRet = FpeWrapper.Cancel(this.acquiredSensorIDForReceivingData);
+                    this.acquiredSensorIDForReceivingData = IsubUartComWrapper.InvalidSensorID;
                 }
             }
 
             // Identification restarts only if a sensor was acquired earlier by Start Scan.
-            if (this.var_acquiredSensorIDForIdentification != IsubUartComWrapper.InvalidSensorID)
+            if (this.acquiredSensorIDForIdentification != IsubUartComWrapper.InvalidSensorID)
             {
-                idiRet = IdentWrapper.Start(this.var_acquiredSensorIDForIdentification, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text, txtmanhanvien.Text, txtmanhanvien_enroll.Text);
-                idiRet = IdentWrapper.StartDataReceiving(this.var_acquiredSensorIDForIdentification, cmbmonan.Text);
+                idiRet = IdentWrapper.Start(this.acquiredSensorIDForIdentification, SensorTypes.SENSORTYPE_UNDEFINED, cmbmonan.Text, txtmanhanvien.Text, txtmanhanvien_enroll.Text);
+                idiRet = IdentWrapper.StartDataReceiving(this.acquiredSensorIDForIdentification, cmbmonan.Text);
                 txtAlert("Imgwrapper StartDataReceiving: " + GetIdiResultTypesMessage(idiRet));
             }
         }
@@ -551,22 +551,22 @@ namespace DLLsSampleCSharp
         {
             // The in-memory set is cleared first, so reloading from BioInfo does not add each
             // template twice.
-            IdentWrapper.RemoveAllTemplates(this.var_acquiredSensorIDForIdentification);
+            IdentWrapper.RemoveAllTemplates(this.acquiredSensorIDForIdentification);
 
-            DataSet tb_ = new DataSet();
+            DataSet tb = new DataSet();
             SqlDataAdapter DA = new SqlDataAdapter();
 
             SqlCommandBuilder CMD = new SqlCommandBuilder(DA);
 
             DA.SelectCommand = new SqlCommand("select * from BioInfo", this.con);
-            DA.Fill(tb_);
+            DA.Fill(tb);
 
-            foreach (DataRow row_ in tb_.Tables[0].Rows)
+            foreach (DataRow row in tb.Tables[0].Rows)
             {
                 FingerprintInfo item = new FingerprintInfo();
                 // The row's input_id becomes the tag returned by a successful identification.
-                GetParamsFromTbleRow(row_, item);
-                IdentWrapper.AddExtractedTemplate(this.var_acquiredSensorIDForIdentification, item);
+                GetParamsFromTbleRow(row, item);
+                IdentWrapper.AddExtractedTemplate(this.acquiredSensorIDForIdentification, item);
             }
             txtAlert("Add Template done");
         }
@@ -813,7 +813,7 @@ namespace DLLsSampleCSharp
             if (this.txtmanhanvien_finger.Text != "")
             {
                 query = "select ID from TB_CNS where MaNhanVien='" + this.txtmanhanvien_finger.Text.Replace("'", "''") + "'";
-                tb = var_ketnoi.GetDataTable(query);
+                tb = ketNoi.GetDataTable(query);
                 if (tb.Rows.Count > 0)
                 {
                     this.label2.Text = "Nhân viên " + Convert.ToString(tb.Rows[0][0]);
@@ -823,9 +823,9 @@ namespace DLLsSampleCSharp
 
         private void cmdThoat_Click(object sender, EventArgs e)
         {
-            FpeWrapper.Cancel(this.var_acquiredSensorIDForReceivingData);
+            FpeWrapper.Cancel(this.acquiredSensorIDForReceivingData);
             FpeWrapper.Uninit();
-            IdentWrapper.Finish(this.var_acquiredSensorIDForIdentification);
+            IdentWrapper.Finish(this.acquiredSensorIDForIdentification);
             ImageCapWrapper.TerminateLib();
             IdentWrapper.TerminateLib();
         }
