@@ -20,7 +20,7 @@ namespace Tests
 {
     /// <summary>
     /// Starts the SQL Server stand-in on a data file of its own, at the port of the app's
-    /// connection string, and puts in the rows that the jobs read.
+    /// connection string, and puts in the rows that the tests read.
     /// </summary>
     public class ServerFixture : IDisposable
     {
@@ -86,14 +86,14 @@ namespace Tests
         }
     }
 
-    public class JobTests : IClassFixture<ServerFixture>, IDisposable
+    public class MainFormTests : IClassFixture<ServerFixture>, IDisposable
     {
         private readonly ServerFixture db;
         private readonly string finger;
         private readonly List<Form> forms = new List<Form>();
         private int touches;
 
-        public JobTests(ServerFixture db)
+        public MainFormTests(ServerFixture db)
         {
             this.db = db;
             finger = Path.Combine(db.Folder, "finger.png");
